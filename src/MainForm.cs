@@ -697,7 +697,6 @@ namespace UserprofileBackupTool
         {
             using var fbd = new FolderBrowserDialog();
             fbd.Description = "Vælg en destination (USB/drev) til backup";
-            fbd.UseDescriptionForTitle = true;
             fbd.ShowNewFolderButton = true;
 
             if (fbd.ShowDialog(this) == DialogResult.OK)
@@ -1229,7 +1228,7 @@ namespace UserprofileBackupTool
             // Worker-thread calls block on Invoke until the UI thread has appended the line, so
             // the returned index is valid when the caller gets it. The index is later passed to
             // UpdateLogLine to rewrite the same line in place.
-            if (InvokeRequired) return Invoke(new Func<int>(() => AppendLog(line)));
+            if (InvokeRequired) return (int)Invoke(new Func<int>(() => AppendLog(line)));
             var stamped = $"[{DateTime.Now:HH:mm:ss}] {line}";
             _logLines.Add(stamped);
 
