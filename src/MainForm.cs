@@ -173,6 +173,7 @@ namespace UserprofileBackupTool
         private readonly Button btnStart = new();
         private bool _isRunning;
         private CancellationTokenSource? _cts;
+        private string? _backupDest;
 
         private readonly ProgressBar progress = new();
         // Stor procent i midten (bevæger sig med progress-baren)
@@ -897,6 +898,9 @@ namespace UserprofileBackupTool
                 // straight into the root of the chosen destination.
                 var dest = Path.Combine(baseDest, folderName);
                 Directory.CreateDirectory(dest);
+                // A backup folder inside a selected source is left out of its walk, so the copy
+                // never walks into its own output.
+                _backupDest = Path.GetFullPath(dest).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
 
                 AppendLog(Tr("log_start") + " " + dest);
 
@@ -1010,7 +1014,7 @@ namespace UserprofileBackupTool
                     {
                         token.ThrowIfCancellationRequested();
                         // undgå symlinks/junction loops
-                        if (IsReparsePoint(subDir)) continue;
+                        if (IsReparsePoint(subDir) || IsBackupDest(subDir)) continue;
                         stack.Push(subDir);
                     }
 
@@ -1039,9 +1043,9 @@ namespace UserprofileBackupTool
             foreach (var subDir in SafeEnumerateDirectories(src))
             {
                 token.ThrowIfCancellationRequested();
-                // Skipping reparse points must match ScanTotals, or the copy would walk folders
-                // the totals never counted.
-                if (IsReparsePoint(subDir)) continue;
+                // Skipping reparse points and the backup folder must match ScanTotals, or the copy
+                // would walk folders the totals never counted.
+                if (IsReparsePoint(subDir) || IsBackupDest(subDir)) continue;
 
                 var name = Path.GetFileName(subDir);
                 var dstSub = Path.Combine(dst, name);
@@ -1277,6 +1281,9 @@ namespace UserprofileBackupTool
             }
             catch { return true; }
         }
+
+        private bool IsBackupDest(string path) =>
+            string.Equals(Path.GetFullPath(path), _backupDest, StringComparison.OrdinalIgnoreCase);
 
         private static IEnumerable<string> SafeEnumerateDirectories(string path)
         {

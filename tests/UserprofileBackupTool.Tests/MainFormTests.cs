@@ -216,6 +216,21 @@ namespace UserprofileBackupTool.Tests
         }
 
         [Fact]
+        public void StartBackupLeavesOutItsOwnFolderInsideATickedFolder()
+        {
+            Write(Path.Combine(Home, "Desktop", "a.txt"), "alpha");
+            var form = ReadyForBackup();
+            var dest = Dest(form).Text = Path.Combine(Home, "Desktop", "backup");
+
+            RunBackup(form);
+            var again = RunBackup(form);
+
+            Assert.Equal(new[] { Path.Combine(dest, "bk", "Desktop", "a.txt") }, Directory.GetFiles(dest, "*", SearchOption.AllDirectories));
+            Assert.Contains("Sprunget over: 1\n", again);
+            Assert.Equal("100%", Find<Label>(form, "100%").Text);
+        }
+
+        [Fact]
         public void StartBackupRefusesMissingDestinationOrSelection()
         {
             Write(Path.Combine(Home, "Desktop", "a.txt"), "alpha");
