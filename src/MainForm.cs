@@ -960,11 +960,10 @@ namespace UserprofileBackupTool
                 {
                     token.ThrowIfCancellationRequested();
 
-                    // The subfolder under the destination is the source name. Display names follow
-                    // the UI language, so the same folder lands in "Skrivebord" or "Desktop"
-                    // depending on language, and "Only new/newer" will not match files copied
-                    // under the other name.
-                    var target = Path.Combine(dest, s.name);
+                    // The subfolder under the destination is the source's English name in either UI
+                    // language, so "Only new/newer" matches files copied under the other language.
+                    var folder = T.Values.Where(v => v.da == s.name).Select(v => v.en).FirstOrDefault() ?? s.name;
+                    var target = Path.Combine(dest, folder);
                     Directory.CreateDirectory(target);
 
                     // Log-linje = kopierer
