@@ -233,17 +233,17 @@ namespace UserprofileBackupTool
                     return;
                 }
 
-                MessageBox.Show(
-                    "Velkommen.\n\nDette er den første version.\nSend fejl, ønsker og rettelser til kontakt@pcservice.example",
-                    "Userprofile Backup Tool v1.00",
-                    MessageBoxButtons.OK,
-                    MessageBoxIcon.Information
-                );
-
                 // Saved settings are loaded after the language prompt. The prompt has already
                 // written a settings file, so a first run reloads what was just saved.
                 LoadSavedDefaults();
                 ApplyLanguage();
+
+                MessageBox.Show(
+                    Tr("welcome_msg"),
+                    Tr("welcome_title"),
+                    MessageBoxButtons.OK,
+                    MessageBoxIcon.Information
+                );
                 SetStartButtonMode(false);
             };
 

@@ -122,7 +122,7 @@ namespace UserprofileBackupTool.Tests
             Assert.Equal(accept, File.Exists(Path.Combine(AppDir, "consent.json")));
             if (accept)
             {
-                Assert.Contains("Velkommen", _seen[2]);
+                Assert.Contains("Welcome", _seen[2]);
                 Assert.Equal("Choose what to include in backup", All<Label>(form).First(l => l.Text.StartsWith("Choose")).Text);
                 Assert.True(form.Visible);
             }
