@@ -24,7 +24,7 @@ namespace UserprofileBackupTool
         {
             // An unknown key returns the key itself, so a missing translation shows up as raw text
             // instead of throwing.
-            if (!T.TryGetValue(key, out var pair)) return key;
+            if (!Texts.TryGetValue(key, out var pair)) return key;
             return _lang == UiLang.Da ? pair.da : pair.en;
         }
 
@@ -36,16 +36,16 @@ namespace UserprofileBackupTool
             // Venstre titel + checkbox tekster (ligger i selve CheckedListBox items)
             _lblLeftTitle.Text = Tr("left_title");
             // Rename visible items based on current language while preserving check state order.
-            var prior = clb.CheckedItems.Cast<string>().ToHashSet(StringComparer.OrdinalIgnoreCase);
-            clb.Items.Clear();
-            clb.Items.Add(Tr("desktop"));
-            clb.Items.Add(Tr("documents"));
-            clb.Items.Add(Tr("downloads"));
-            clb.Items.Add(Tr("pictures"));
-            clb.Items.Add(Tr("videos"));
+            var prior = clbFolders.CheckedItems.Cast<string>().ToHashSet(StringComparer.OrdinalIgnoreCase);
+            clbFolders.Items.Clear();
+            clbFolders.Items.Add(Tr("desktop"));
+            clbFolders.Items.Add(Tr("documents"));
+            clbFolders.Items.Add(Tr("downloads"));
+            clbFolders.Items.Add(Tr("pictures"));
+            clbFolders.Items.Add(Tr("videos"));
             // Everything is checked first, then RestoreChecks overwrites each item from the prior
             // set, so the net state comes only from prior.
-            for (int i = 0; i < clb.Items.Count; i++) clb.SetItemChecked(i, true);
+            for (int i = 0; i < clbFolders.Items.Count; i++) clbFolders.SetItemChecked(i, true);
             RestoreChecks(prior);
 
             // AppData checkboxes
@@ -76,9 +76,9 @@ namespace UserprofileBackupTool
 
         private void RestoreChecks(HashSet<string> priorChecked)
         {
-            for (int i = 0; i < clb.Items.Count; i++)
+            for (int i = 0; i < clbFolders.Items.Count; i++)
             {
-                var itemText = clb.Items[i]?.ToString() ?? "";
+                var itemText = clbFolders.Items[i]?.ToString() ?? "";
                 // Prior might have been DK text even if now EN: check against both variants.
                 var shouldCheck = priorChecked.Contains(itemText);
                 if (!shouldCheck)
@@ -95,12 +95,12 @@ namespace UserprofileBackupTool
                     else if (itemText.Equals(Tr("videos"), StringComparison.OrdinalIgnoreCase))
                         shouldCheck = priorChecked.Contains("Videoer") || priorChecked.Contains("Videos");
                 }
-                clb.SetItemChecked(i, shouldCheck);
+                clbFolders.SetItemChecked(i, shouldCheck);
             }
         }
 
         // Tekst pr. valgt sprog
-        private readonly Dictionary<string, (string da, string en)> T = new()
+        private readonly Dictionary<string, (string da, string en)> Texts = new()
         {
             ["app_title"] = ("Userprofile Backup Tool", "Userprofile Backup Tool"),
             ["version"] = ("Version 1.00", "Version 1.00"),
@@ -153,7 +153,7 @@ namespace UserprofileBackupTool
             ["log_stopped"] = ("Backup stoppet.", "Backup stopped."),
             ["log_error"] = ("Fejl:", "Error:"),
         };
-        private readonly CheckedListBox clb = new();
+        private readonly CheckedListBox clbFolders = new();
         private readonly CheckBox chkRoaming = new();
         private readonly CheckBox chkLocal = new();
 
@@ -388,21 +388,21 @@ namespace UserprofileBackupTool
             leftStack.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             leftStack.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
 
-            clb.Dock = DockStyle.Top;
+            clbFolders.Dock = DockStyle.Top;
             // IntegralHeight rounds the list height down to whole items, so the 340 set below is
             // only approximate.
-            clb.IntegralHeight = true;
-            clb.Font = new Font("Segoe UI", 10);
-            clb.Height = 340;
+            clbFolders.IntegralHeight = true;
+            clbFolders.Font = new Font("Segoe UI", 10);
+            clbFolders.Height = 340;
 
-            clb.Items.Add("Skrivebord");
-            clb.Items.Add("Dokumenter");
-            clb.Items.Add("Downloads");
-            clb.Items.Add("Billeder");
-            clb.Items.Add("Videoer");
+            clbFolders.Items.Add("Skrivebord");
+            clbFolders.Items.Add("Dokumenter");
+            clbFolders.Items.Add("Downloads");
+            clbFolders.Items.Add("Billeder");
+            clbFolders.Items.Add("Videoer");
 
-            for (int i = 0; i < clb.Items.Count; i++)
-                clb.SetItemChecked(i, true);
+            for (int i = 0; i < clbFolders.Items.Count; i++)
+                clbFolders.SetItemChecked(i, true);
 
             var appDataStack = new FlowLayoutPanel
             {
@@ -480,7 +480,7 @@ namespace UserprofileBackupTool
             appDataStack.Controls.Add(_cmbLang);
             appDataStack.Controls.Add(btnSaveDefaults);
 
-            leftStack.Controls.Add(clb, 0, 0);
+            leftStack.Controls.Add(clbFolders, 0, 0);
             leftStack.Controls.Add(appDataStack, 0, 1);
             leftStack.Controls.Add(new Panel { Dock = DockStyle.Fill }, 0, 2);
 
@@ -736,7 +736,7 @@ namespace UserprofileBackupTool
             {
                 var data = new SavedDefaults
                 {
-                    SelectedItems = clb.CheckedItems.Cast<string>().ToList(),
+                    SelectedItems = clbFolders.CheckedItems.Cast<string>().ToList(),
                     AppDataRoaming = chkRoaming.Checked,
                     AppDataLocal = chkLocal.Checked,
                     OverwriteModeIndex = Math.Max(0, cmbOverwrite.SelectedIndex),
@@ -759,7 +759,7 @@ namespace UserprofileBackupTool
             {
                 var data = new SavedDefaults
                 {
-                    SelectedItems = clb.CheckedItems.Cast<string>().ToList(),
+                    SelectedItems = clbFolders.CheckedItems.Cast<string>().ToList(),
                     AppDataRoaming = chkRoaming.Checked,
                     AppDataLocal = chkLocal.Checked,
                     OverwriteModeIndex = Math.Max(0, cmbOverwrite.SelectedIndex),
@@ -865,7 +865,7 @@ namespace UserprofileBackupTool
             }
 
             // Minimum én valgt (selv om AppData er valgt)
-            if (clb.CheckedItems.Count == 0 && !chkRoaming.Checked && !chkLocal.Checked)
+            if (clbFolders.CheckedItems.Count == 0 && !chkRoaming.Checked && !chkLocal.Checked)
             {
                 MessageBox.Show(Tr("no_sources"), AppName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
@@ -908,7 +908,7 @@ namespace UserprofileBackupTool
 
                 var profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
 
-                foreach (var itemObj in clb.CheckedItems)
+                foreach (var itemObj in clbFolders.CheckedItems)
                 {
                     var item = itemObj?.ToString() ?? "";
                     // Checked items are matched by their displayed text in the current language.
@@ -962,7 +962,7 @@ namespace UserprofileBackupTool
 
                     // The subfolder under the destination is the source's English name in either UI
                     // language, so "Only new/newer" matches files copied under the other language.
-                    var folder = T.Values.Where(v => v.da == s.name).Select(v => v.en).FirstOrDefault() ?? s.name;
+                    var folder = Texts.Values.Where(v => v.da == s.name).Select(v => v.en).FirstOrDefault() ?? s.name;
                     var target = Path.Combine(dest, folder);
                     Directory.CreateDirectory(target);
 
