@@ -210,7 +210,7 @@ namespace UserprofileBackupTool
 
         public MainForm()
         {
-            Text = $"Userprofile Backup Tool v{AppVersion}";
+            Text = $"{AppName} v{AppVersion}";
             StartPosition = FormStartPosition.CenterScreen;
             AutoScaleMode = AutoScaleMode.Dpi;
 
@@ -345,7 +345,7 @@ namespace UserprofileBackupTool
 
             var appTitle = new Label
             {
-                Text = "Userprofile Backup Tool – Version 1.00",
+                Text = $"{AppName} – Version {AppVersion}",
                 Dock = DockStyle.Top,
                 AutoSize = false,
                 Height = 50,
@@ -775,11 +775,11 @@ namespace UserprofileBackupTool
                 var json = JsonSerializer.Serialize(data, new JsonSerializerOptions { WriteIndented = true });
                 File.WriteAllText(settingsFilePath, json);
 
-                MessageBox.Show(Tr("setup_saved"), "Userprofile Backup Tool v1.00", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                MessageBox.Show(Tr("setup_saved"), $"{AppName} v{AppVersion}", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             catch (Exception ex)
             {
-                MessageBox.Show(Tr("save_failed") + "\n\n" + ex.Message, "Userprofile Backup Tool v1.00", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox.Show(Tr("save_failed") + "\n\n" + ex.Message, $"{AppName} v{AppVersion}", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
         }
 
