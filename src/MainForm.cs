@@ -904,7 +904,7 @@ namespace UserprofileBackupTool
 
                 AppendLog(Tr("log_start") + " " + dest);
 
-                var sources = new List<(string name, string? path)>();
+                var sources = new List<(string name, string path)>();
 
                 var profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
 
@@ -945,9 +945,7 @@ namespace UserprofileBackupTool
                     foreach (var s in sources)
                     {
                         token.ThrowIfCancellationRequested();
-                        // path is never null here; only existing directories were added to
-                        // sources.
-                        ScanTotals(s.path!, token);
+                        ScanTotals(s.path, token);
                     }
                 }, token);
 
@@ -974,7 +972,7 @@ namespace UserprofileBackupTool
                     // CopyFolder runs off the UI thread. The done counters read right after the
                     // await are only written by that worker, so the per-folder difference is
                     // complete at this point.
-                    await Task.Run(() => CopyFolder(s.path!, target, overwriteAll, token), token);
+                    await Task.Run(() => CopyFolder(s.path, target, overwriteAll, token), token);
 
                     // Når mappen er kopieret, opdatér samme linje til "Kopieret"
                     var folderFiles = Math.Max(0, _doneFiles - startFiles);
