@@ -1257,8 +1257,8 @@ namespace UserprofileBackupTool
             var existing = _logLines[index];
             // The prefix is kept up to the first ']', which is the end of the timestamp AppendLog
             // added. A missing ']' gets a fresh timestamp.
-            int b = existing.IndexOf(']');
-            var prefix = b >= 0 ? existing.Substring(0, b + 1) : $"[{DateTime.Now:HH:mm:ss}]";
+            int bracket = existing.IndexOf(']');
+            var prefix = bracket >= 0 ? existing.Substring(0, bracket + 1) : $"[{DateTime.Now:HH:mm:ss}]";
 
             _logLines[index] = $"{prefix} {newLineWithoutTimestamp}";
 
